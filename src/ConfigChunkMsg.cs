@@ -1,7 +1,6 @@
 using BepInEx;
 using BepInEx.Configuration;
 using RoR2;
-using RoR2.Networking;
 using UnityEngine.Networking;
 
 namespace MobStatsUI
