@@ -265,7 +265,7 @@ namespace Example
                 Console.WriteLine("director creditMultiplier=" + F(d.creditMultiplier) + " minSeries=" + F(d.minSeriesSpawnInterval)
                     + " maxSeries=" + F(d.maxSeriesSpawnInterval) + " minReroll=" + F(d.minRerollSpawnInterval) + " maxReroll=" + F(d.maxRerollSpawnInterval)
                     + " perWave=" + d.maximumNumberToSpawnBeforeSkipping + " eliteBias=" + F(d.eliteBias) + " distance=" + F(d.spawnDistanceMultiplier));
-            Console.WriteLine("monsterCap=" + TeamCatalog.GetTeamDef(TeamIndex.Monster).softCharacterLimit);
+            Console.WriteLine("monsters cap=" + TeamCatalog.GetTeamDef(TeamIndex.Monster).softCharacterLimit);
             if (ClassicStageInfo.instance)
             {
                 WeightedSelection<DirectorCard> sel = ClassicStageInfo.instance.monsterSelection;

@@ -32,17 +32,14 @@ namespace UnityEngine
         {
             if (!o) return;
             o.destroyed = true;
-            GameObject go = o as GameObject;
-            if (go != null)
+            if (o is GameObject go)
             {
                 foreach (Transform child in go.transform.children.ToArray()) Destroy(child.gameObject);
                 foreach (Component c in go.components.ToArray()) Destroy(c);
                 if (go.transform.parent) go.transform.parent.children.Remove(go.transform);
             }
-            MonoBehaviour mb = o as MonoBehaviour;
-            if (mb != null) FrameLoop.Remove(mb);
-            Component comp = o as Component;
-            if (comp != null) comp.OnDestroyed();
+            if (o is MonoBehaviour mb) FrameLoop.Remove(mb);
+            if (o is Component comp) comp.OnDestroyed();
         }
 
         public override string ToString() { return name; }

@@ -46,15 +46,17 @@ namespace Tests
 
         public static string ConfigText { get { return File.ReadAllText(Path.Combine(Folder, "BepInEx", "config", "galvarel.MobStatsUI.cfg")); } }
 
-        /// <summary>A value of body #id, or of any other line that starts with head, from the last show.</summary>
+        /// <summary>A value from the last line that starts with head (a pattern) in what show printed.</summary>
         public static float Stat(string shown, string head, string field)
         {
-            MatchCollection ms = Regex.Matches(shown, "^" + Regex.Escape(head) + "\\b.*\\b" + Regex.Escape(field) + "=([-0-9.E+]+)", RegexOptions.Multiline);
+            MatchCollection ms = Regex.Matches(shown, "^" + head + "\\b.*\\b" + Regex.Escape(field) + "=([-0-9.E+]+)", RegexOptions.Multiline);
             Assert.True(ms.Count > 0, head + " " + field + " not in:\n" + shown);
             return float.Parse(ms[ms.Count - 1].Groups[1].Value, CultureInfo.InvariantCulture);
         }
 
         public static float Body(string shown, int id, string field) { return Stat(shown, "body #" + id, field); }
+
+        public static float Player(string shown, string field) { return Stat(shown, "body #\\d+ CommandoBody", field); }
 
         /// <summary>The number that spawn printed.</summary>
         public static int Spawn(string body)

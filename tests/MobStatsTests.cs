@@ -17,11 +17,11 @@ namespace Tests
             Assert.Equal(160f, Body(s, beetle, "maxHealth"));
             Assert.Equal(36f, Body(s, beetle, "damage"));
             Assert.Equal(5f, Body(s, beetle, "armor"));
-            Assert.Equal(110f, Body(s, 1, "maxHealth"));
+            Assert.Equal(110f, Player(s, "maxHealth"));
             // Another change applies again from the snapshot, so nothing compounds.
             s = Do("set Mobs/Regen x 2", "set Mobs/Also affect survivors true", "wait 1.1", "show");
             Assert.Equal(160f, Body(s, beetle, "maxHealth"));
-            Assert.Equal(220f, Body(s, 1, "maxHealth"));
+            Assert.Equal(220f, Player(s, "maxHealth"));
         }
 
         [Fact]
@@ -44,7 +44,7 @@ namespace Tests
             string s = Do("wait 1.1", "set Mobs/Size x 2.5", "wait 1.1", "show");
             Assert.Equal(2.5f, Body(s, beetle, "scale"));
             Assert.Equal(3.75f, Body(s, titan, "scale"));
-            Assert.Equal(1f, Body(s, 1, "scale"));
+            Assert.Equal(1f, Player(s, "scale"));
         }
 
         [Fact]
