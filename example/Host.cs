@@ -271,7 +271,7 @@ namespace Example
                 WeightedSelection<DirectorCard> sel = ClassicStageInfo.instance.monsterSelection;
                 for (int i = 0; i < sel.Count; i++) Console.WriteLine("card " + sel.GetChoice(i).value.spawnCard.name + " weight=" + F(sel.GetChoice(i).weight));
             }
-            if (player) Console.WriteLine("money=" + player.master.money);
+            if (player) Console.WriteLine("player money=" + player.master.money);
             if (TeamManager.instance)
                 foreach (TeamIndex t in new[] { TeamIndex.Player, TeamIndex.Monster })
                     Console.WriteLine("team " + t + " xp=" + TeamManager.instance.GetTeamExperience(t) + " level=" + TeamManager.instance.GetTeamLevel(t));
