@@ -9,7 +9,7 @@ namespace TMPro
 
     public class TextMeshPro : Component
     {
-        public string text;
+        public string text { get; set; }
         public Color color = Color.white;
         public TextAlignmentOptions alignment;
         public float fontSize = 36f;

@@ -1,6 +1,9 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
 using System.Text.RegularExpressions;
 using Example;
 using Xunit;
@@ -57,6 +60,18 @@ namespace Tests
         public static float Body(string shown, int id, string field) { return Stat(shown, "body #" + id, field); }
 
         public static float Player(string shown, string field) { return Stat(shown, "body #\\d+ CommandoBody", field); }
+
+        /// <summary>A settings code of "Section/Key=Value" pairs, as the copy button makes one.</summary>
+        public static string Code(params string[] pairs)
+        {
+            string text = string.Join("|", pairs.Select(p => string.Join("=", p.Split('=').Select(Uri.EscapeDataString))));
+            byte[] raw = Encoding.UTF8.GetBytes(text);
+            using (MemoryStream ms = new MemoryStream())
+            {
+                using (GZipStream gz = new GZipStream(ms, CompressionMode.Compress, true)) gz.Write(raw, 0, raw.Length);
+                return "MSUI1:" + Convert.ToBase64String(ms.ToArray());
+            }
+        }
 
         /// <summary>The number that spawn printed.</summary>
         public static int Spawn(string body)
