@@ -130,8 +130,8 @@ namespace Example
                     case "stage": Run.instance.stageClearCount++; break;
                     case "level": TeamManager.instance.LevelUp(TeamIndex.Monster); break;
                     case "end": Run.instance.GameOver(); EndRun(); break;
-                    case "listen": NetworkServer.Listen(int.Parse(w[1])); break;
-                    case "connect": new NetworkClient().Connect("127.0.0.1", int.Parse(w[1])); break;
+                    case "listen": EndLocalGame(); NetworkServer.Listen(int.Parse(w[1])); break;
+                    case "connect": EndLocalGame(); new NetworkClient().Connect("127.0.0.1", int.Parse(w[1])); break;
                     case "show": Show(); break;
                     default: Console.WriteLine("unknown command: " + w[0]); break;
                 }
@@ -218,8 +218,17 @@ namespace Example
             return go;
         }
 
+        /// <summary>A single-player game ends with its run.</summary>
+        static void EndLocalGame()
+        {
+            if (!NetworkServer.dontListen) return;
+            NetworkServer.Shutdown();
+            NetworkServer.dontListen = false;
+        }
+
         void EndRun()
         {
+            EndLocalGame();
             foreach (CharacterBody b in CharacterBody.readOnlyInstancesList.ToArray()) UnityEngine.Object.Destroy(b.gameObject);
             foreach (GameObject go in runObjects) UnityEngine.Object.Destroy(go);
             runObjects.Clear();

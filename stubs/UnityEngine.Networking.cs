@@ -147,8 +147,10 @@ namespace UnityEngine.Networking
         /// <summary>With this set, Listen makes a local game (single player) without a socket.</summary>
         public static bool dontListen { get; set; }
 
+        /// <summary>A new game: network ids start again at 1.</summary>
         public static bool Listen(int port)
         {
+            NetworkIdentity.next = 0;
             if (!dontListen)
             {
                 listener = new TcpListener(IPAddress.Loopback, port);
@@ -177,7 +179,6 @@ namespace UnityEngine.Networking
             if (listener != null) listener.Stop();
             listener = null;
             lock (connections) { foreach (NetworkConnection c in connections) c.Close(); connections.Clear(); }
-            handlers.Clear();
             active = false;
         }
 
@@ -207,6 +208,7 @@ namespace UnityEngine.Networking
         public void Connect(string serverIp, int serverPort)
         {
             if (serverIp != "127.0.0.1") throw new ArgumentException("only 127.0.0.1 is used");
+            NetworkIdentity.next = 0;
             TcpClient tcp = new TcpClient();
             tcp.Connect(IPAddress.Loopback, serverPort);
             conn = new NetworkConnection(tcp, this);
@@ -224,7 +226,7 @@ namespace UnityEngine.Networking
 
     public sealed class NetworkIdentity : Behaviour
     {
-        static uint next;
+        internal static uint next;
         static readonly Dictionary<uint, NetworkIdentity> spawned = new Dictionary<uint, NetworkIdentity>();
         public NetworkInstanceId netId { get; private set; }
 
