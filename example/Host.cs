@@ -246,7 +246,7 @@ namespace Example
                 crit = crit, damageColorIndex = (DamageColorIndex)colorIndex,
             };
             if (NetworkServer.active)
-                target.healthComponent.TakeDamage(new DamageInfo { damage = damage, crit = crit, attacker = player.gameObject, position = target.corePosition, damageColorIndex = msg.damageColorIndex });
+                target.healthComponent.TakeDamage(new DamageInfo { damage = damage, attacker = player.gameObject });
             GlobalEventManager.ClientDamageNotified(msg);
         }
 

@@ -139,7 +139,8 @@ namespace BepInEx.Configuration
 
         internal void OnSettingChanged(ConfigEntryBase e)
         {
-            if (e.file != this || !entries.Contains(e)) return;
+            // Not yet while Bind takes the stored value.
+            if (!entries.Contains(e)) return;
             if (SettingChanged != null) SettingChanged(this, new SettingChangedEventArgs(e));
             if (SaveOnConfigSet) Save();
         }
@@ -147,7 +148,7 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        internal readonly ConfigFile file;
+        readonly ConfigFile file;
 
         protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, object defaultValue, string description)
         {

@@ -11,7 +11,7 @@ namespace RoR2
 {
     public enum BodyIndex { None = -1 }
 
-    public enum TeamIndex : sbyte { None = -1, Neutral = 0, Player = 1, Monster = 2 }
+    public enum TeamIndex : sbyte { None = -1, Player = 1, Monster = 2 }
 
     public enum DamageColorIndex { Default = 0, Bleed = 2, Item = 3 }
 
@@ -206,10 +206,7 @@ namespace RoR2
     public class DamageInfo
     {
         public float damage;
-        public bool crit;
         public GameObject attacker;
-        public Vector3 position;
-        public DamageColorIndex damageColorIndex;
     }
 
     public class DamageReport
