@@ -17,7 +17,7 @@ namespace TMPro
         public bool enableWordWrapping = true;
         public Material fontMaterial { get; private set; }
 
-        internal override void Awake0()
+        internal override void OnAdded()
         {
             fontMaterial = new Material();
             gameObject.AddComponent<MeshRenderer>();

@@ -230,7 +230,7 @@ namespace UnityEngine.Networking
         static readonly Dictionary<uint, NetworkIdentity> spawned = new Dictionary<uint, NetworkIdentity>();
         public NetworkInstanceId netId { get; private set; }
 
-        internal override void Awake0()
+        internal override void OnAdded()
         {
             netId = new NetworkInstanceId(++next);
             spawned[next] = this;

@@ -57,7 +57,6 @@ namespace UnityEngine
             tr = new Transform();
             Attach(tr);
         }
-        public GameObject() : this("New Game Object") { }
 
         public Transform transform { get { return tr; } }
         public bool activeInHierarchy { get { return active && (!tr.parent || tr.parent.gameObject.activeInHierarchy); } }
@@ -78,7 +77,7 @@ namespace UnityEngine
             Attach(c);
             MonoBehaviour mb = c as MonoBehaviour;
             if (mb != null) FrameLoop.Add(mb);
-            c.Awake0();
+            c.OnAdded();
             FrameLoop.Invoke(c, "Awake");
             return c;
         }
@@ -112,7 +111,7 @@ namespace UnityEngine
         }
 
         /// <summary>Stand-in hook: a built-in component sets itself up here (before Awake).</summary>
-        internal virtual void Awake0() { }
+        internal virtual void OnAdded() { }
         /// <summary>Stand-in hook: runs when the component is destroyed.</summary>
         internal protected virtual void OnDestroyed() { }
     }
