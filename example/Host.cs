@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -63,19 +62,28 @@ namespace Example
         {
             GameObject go = new GameObject(name);
             go.SetActive(false);
-            CharacterBody b = go.AddComponent<CharacterBody>();
+            CharacterBody b = Build(go, team, 1f, gold, xp);
             b.isChampion = champion;
             b.baseMaxHealth = hp; b.levelMaxHealth = hpLvl; b.baseRegen = regen; b.levelRegen = regenLvl;
             b.baseDamage = dmg; b.levelDamage = dmgLvl; b.baseMoveSpeed = speed; b.baseAttackSpeed = atk;
             b.baseCrit = 1; b.baseAcceleration = 80; b.baseJumpPower = 15;
+            return go;
+        }
+
+        /// <summary>A body with its team, health, model and reward.</summary>
+        static CharacterBody Build(GameObject go, TeamIndex team, float scale, uint gold, uint xp)
+        {
+            CharacterBody b = go.AddComponent<CharacterBody>();
             go.AddComponent<TeamComponent>().teamIndex = team;
             go.AddComponent<HealthComponent>();
-            GameObject model = new GameObject(name + "Model");
+            GameObject model = new GameObject(go.name + "Model");
             model.transform.SetParent(go.transform, false);
+            model.transform.localScale = Vector3.one * scale;
             go.AddComponent<ModelLocator>().modelTransform = model.transform;
             DeathRewards dr = go.AddComponent<DeathRewards>();
-            dr.goldReward = gold; dr.expReward = xp;
-            return go;
+            dr.goldReward = gold;
+            dr.expReward = xp;
+            return b;
         }
 
         /// <summary>An instance of the prefab as it is now, with the next network id.</summary>
@@ -83,21 +91,13 @@ namespace Example
         {
             GameObject prefab = BodyCatalog.FindBodyPrefab(name);
             if (!prefab) throw new ArgumentException("no body " + name);
-            GameObject go = new GameObject(name);
-            CharacterBody b = go.AddComponent<CharacterBody>();
+            DeathRewards dr = prefab.GetComponent<DeathRewards>();
+            CharacterBody b = Build(new GameObject(name), prefab.GetComponent<TeamComponent>().teamIndex,
+                prefab.GetComponent<ModelLocator>().modelTransform.localScale.x, dr.goldReward, dr.expReward);
             foreach (FieldInfo f in typeof(CharacterBody).GetFields(BindingFlags.Public | BindingFlags.Instance))
                 f.SetValue(b, f.GetValue(prefab.GetComponent<CharacterBody>()));
             b.isElite = elite;
-            go.AddComponent<TeamComponent>().teamIndex = prefab.GetComponent<TeamComponent>().teamIndex;
-            go.AddComponent<HealthComponent>();
-            GameObject model = new GameObject(name + "Model");
-            model.transform.SetParent(go.transform, false);
-            model.transform.localScale = prefab.GetComponent<ModelLocator>().modelTransform.localScale;
-            go.AddComponent<ModelLocator>().modelTransform = model.transform;
-            DeathRewards dr = go.AddComponent<DeathRewards>();
-            dr.goldReward = prefab.GetComponent<DeathRewards>().goldReward;
-            dr.expReward = prefab.GetComponent<DeathRewards>().expReward;
-            go.AddComponent<NetworkIdentity>();
+            b.gameObject.AddComponent<NetworkIdentity>();
             FrameLoop.RunStarts();
             return b;
         }
