@@ -283,13 +283,14 @@ namespace MobStatsUI
 
         /// <summary>
         /// Sets every entry, including the local-only ones, to its default. suppress stops one
-        /// ApplyAll per entry; the button runs one afterwards.
+        /// ApplyAll per entry; the button runs one afterwards. The config is marked for sending once.
         /// </summary>
         private static void ResetAll()
         {
             suppress = true;
             foreach (var device in all) device.BoxedValue = device.DefaultValue;
             suppress = false;
+            cfgDirty = true; cfgDirtyAt = Time.unscaledTime;
         }
 
         // ---------------- game start ----------------
@@ -441,12 +442,13 @@ namespace MobStatsUI
             Snap s;
             if (!body || !snaps.TryGetValue(body.bodyIndex, out s)) return;
             // Survivor bodies are reset to their snapshot unless "Also affect survivors" is on.
-            // Any team other than Player and None counts as an enemy and gets scaled.
+            // Any team other than Player and None counts as an enemy and gets scaled; a survivor
+            // body left neutral by skip keeps only its rage size.
             bool skip = survivors.Contains(body.bodyIndex) && !affectSurvivors.Value;
             Rage rg;
             rages.TryGetValue(body, out rg);
             Set(body, s, skip, rg);
-            if (IsEnemy(body)) ApplyScale(body, false);
+            if (IsEnemy(body)) ApplyScale(body, skip);
             body.RecalculateStats();
         }
 
@@ -555,8 +557,9 @@ namespace MobStatsUI
                 d.minRerollSpawnInterval = o.minR.Get(d.minRerollSpawnInterval, (v) => v / sp);
                 d.maxRerollSpawnInterval = o.maxR.Get(d.maxRerollSpawnInterval, (v) => v / sp);
                 // At least one mob per series.
-                d.maximumNumberToSpawnBeforeSkipping = Mathf.Max(1, Mathf.RoundToInt(
-                    o.skip.Get(d.maximumNumberToSpawnBeforeSkipping, (v) => v * ps)));
+                // Rounded inside, so the tracked value is the one written and the next check knows it.
+                d.maximumNumberToSpawnBeforeSkipping = Mathf.RoundToInt(
+                    o.skip.Get(d.maximumNumberToSpawnBeforeSkipping, (v) => Mathf.Max(1, Mathf.RoundToInt(v * ps))));
                 d.eliteBias = o.elite.Get(d.eliteBias, (v) => v / el);
                 d.spawnDistanceMultiplier = o.dist.Get(d.spawnDistanceMultiplier, (v) => v * dist);
             }
@@ -729,6 +732,8 @@ namespace MobStatsUI
                 // Clients only forget rage mobs that are gone, the host
                 // handles their lifetime
                 if (!NetworkServer.active) CleanupRages();
+                // Model scales of destroyed bodies are dropped on host and client alike.
+                foreach (var k in origScale.Keys.Where((k) => !k).ToList()) origScale.Remove(k);
 
                 CheckElites();
                 if (NetworkServer.active && modEnabled) CheckRageLifetime();

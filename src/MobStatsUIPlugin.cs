@@ -800,19 +800,27 @@ namespace MobStatsUI
                 }
                 int n = 0;
                 // No per-entry reapply or dirty mark happens while suppress is set. One ApplyAll
-                // follows the whole batch.
+                // and one dirty mark follow the whole batch.
                 suppress = true;
                 foreach (ConfigEntryBase e in all.Where(x => !localOnly.Contains(x)))
                 {
                     string v;
                     if (e == null || e.Definition == null || string.IsNullOrEmpty(e.Definition.Section) || string.IsNullOrEmpty(e.Definition.Key)
                         || !map.TryGetValue(e.Definition.Section + "/" + e.Definition.Key, out v)) continue;
-                    // A value that does not parse is skipped and not counted.
-                    try { e.SetSerializedValue(v); n++; } catch { }
+                    // A value that does not parse is skipped and not counted. While the host's
+                    // settings are used, a pasted value goes to the player's own backup instead.
+                    try
+                    {
+                        string cur = e.GetSerializedValue();
+                        e.SetSerializedValue(v); n++;
+                        if (syncedActive) { localBackup[e] = e.GetSerializedValue(); e.SetSerializedValue(cur); }
+                    }
+                    catch { }
                 }
                 suppress = false;
+                cfgDirty = true; cfgDirtyAt = Time.unscaledTime;
                 ApplyAll();
-                if (I != null) I.Config.Save();
+                if (I != null && !syncedActive) I.Config.Save();
                 Say("Settings code applied (" + n + " settings)" + (syncedActive ? ". The host's settings are used while you are in their game" : ""));
             }
             catch (Exception e)
@@ -825,13 +833,15 @@ namespace MobStatsUI
         }
 
         /// <summary>
-        /// Includes local-only entries and the toggle key. The caller runs ApplyAll afterwards.
+        /// Includes local-only entries and the toggle key. The caller runs ApplyAll afterwards; the
+        /// config is marked dirty once, so the host sends it.
         /// </summary>
         static void ResetAll()
         {
             suppress = true;
             foreach (ConfigEntryBase e in all) e.BoxedValue = e.DefaultValue;
             suppress = false;
+            cfgDirty = true; cfgDirtyAt = Time.unscaledTime;
         }
 
         // ---------------------------------------------------------------
@@ -978,7 +988,7 @@ namespace MobStatsUI
             Rage rg;
             rages.TryGetValue(body, out rg);
             Set(body, s, skip, rg);
-            if (IsEnemy(body)) ApplyScale(body, false);
+            if (IsEnemy(body)) ApplyScale(body, skip);
             // Needed because writing base fields alone does not update the body's derived stats.
             body.RecalculateStats();
         }
@@ -1149,7 +1159,8 @@ namespace MobStatsUI
                 d.maxSeriesSpawnInterval = st.maxS.Get(d.maxSeriesSpawnInterval, o => o / sp);
                 d.minRerollSpawnInterval = st.minR.Get(d.minRerollSpawnInterval, o => o / sp);
                 d.maxRerollSpawnInterval = st.maxR.Get(d.maxRerollSpawnInterval, o => o / sp);
-                d.maximumNumberToSpawnBeforeSkipping = Mathf.Max(1, Mathf.RoundToInt(st.skip.Get(d.maximumNumberToSpawnBeforeSkipping, o => o * ps)));
+                // Rounded inside, so the tracked value is the one written and the next check knows it.
+                d.maximumNumberToSpawnBeforeSkipping = Mathf.RoundToInt(st.skip.Get(d.maximumNumberToSpawnBeforeSkipping, o => Mathf.Max(1, Mathf.RoundToInt(o * ps))));
                 d.eliteBias = st.elite.Get(d.eliteBias, o => o / el);
                 d.spawnDistanceMultiplier = st.dist.Get(d.spawnDistanceMultiplier, o => o * dist);
             }
@@ -1303,6 +1314,8 @@ namespace MobStatsUI
                 if (st != lastStage) { lastStage = st; ApplyAll(); }
                 // OnDeath returns early on clients, so clients prune dead rage mobs here.
                 if (!NetworkServer.active) CleanupRages();
+                // Model scales of destroyed bodies are dropped on host and client alike.
+                foreach (CharacterBody dead in origScale.Keys.Where(k => !k).ToList()) origScale.Remove(dead);
                 RefreshOnLevelUp();
                 CheckElites();
                 if (NetworkServer.active && modEnabled) CheckRageLifetime();

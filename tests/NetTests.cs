@@ -122,6 +122,44 @@ namespace Tests
             Assert.Contains("\nDamage x = 1\n", ConfigText.Replace("\r", ""));
         }
 
+        /// <summary>Reads the host's messages until a whole settings send holds text.</summary>
+        static void ConfigWith(Stream s, string text)
+        {
+            BinaryReader r = new BinaryReader(s);
+            string data = "";
+            while (true)
+            {
+                short type = r.ReadInt16();
+                NetworkReader m = new NetworkReader(r.ReadBytes(r.ReadInt32()));
+                if (type != MsgCfg) continue;
+                ConfigChunkMsg c = new ConfigChunkMsg();
+                c.Deserialize(m);
+                data = (c.idx == 0 ? "" : data) + c.part;
+                if (c.idx == c.total - 1 && data.Contains(text)) return;
+            }
+        }
+
+        [Fact]
+        public void The_hosts_pasted_code_and_reset_are_sent_to_its_clients()
+        {
+            Fresh("set Mobs/Max Health x 5", "click Copy settings code", "set Mobs/Max Health x 3");
+            int port = FreePort();
+            Do("listen " + port, "run");
+            try
+            {
+                using (TcpClient conn = new TcpClient())
+                {
+                    conn.Connect(IPAddress.Loopback, port);
+                    conn.ReceiveTimeout = 5000;
+                    Do("wait 0.5", "click Paste settings code", "wait 1");
+                    ConfigWith(conn.GetStream(), "Mobs%2FMax%20Health%20x=5|");
+                    Do("click Reset to vanilla", "wait 1");
+                    ConfigWith(conn.GetStream(), "Mobs%2FMax%20Health%20x=1|");
+                }
+            }
+            finally { NetworkServer.Shutdown(); }
+        }
+
         [Fact]
         public void Messages_read_back_in_the_order_they_are_written()
         {

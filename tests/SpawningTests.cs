@@ -24,6 +24,8 @@ namespace Tests
             s = Do("set Spawning/Spawn credits x 1", "set Spawning/Spawn speed x 1", "wait 1.1", "show");
             Assert.Equal(1f, Stat(s, "director", "creditMultiplier"));
             Assert.Equal(1f, Stat(s, "director", "maxSeries"));
+            // 6 x 1.3 = 7.8 is written as 8, and the next check keeps it.
+            Assert.Equal(8f, Stat(Do("set Spawning/Mobs per wave x 1.3", "wait 1.1", "wait 1.1", "show"), "director", "perWave"));
         }
 
         [Fact]
