@@ -12,7 +12,7 @@ using static Tests.Game;
 
 namespace Tests
 {
-    /// <summary>This test process is the client; the host is an example process or the test itself.</summary>
+    /// <summary>This test process is the client, with an example process or the test itself as host, or it hosts a plain loopback client.</summary>
     public class NetTests
     {
         const short MsgRage = 29101, MsgCfg = 29102, MsgState = 29104;
