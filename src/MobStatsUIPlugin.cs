@@ -1596,11 +1596,11 @@ namespace MobStatsUI
         static void ApplySynced(string data)
         {
             if (I == null) return;
-            List<ConfigEntryBase> all2 = all.Where(e => !localOnly.Contains(e)).ToList();
+            List<ConfigEntryBase> synced = all.Where(e => !localOnly.Contains(e)).ToList();
             if (!syncedActive)
             {
                 localBackup.Clear();
-                foreach (ConfigEntryBase e in all2) localBackup[e] = e.GetSerializedValue();
+                foreach (ConfigEntryBase e in synced) localBackup[e] = e.GetSerializedValue();
                 I.Config.SaveOnConfigSet = false;
                 syncedActive = true;
                 Say("Settings are now taken from the host");
@@ -1612,7 +1612,7 @@ namespace MobStatsUI
                 if (kv.Length == 2) map[Uri.UnescapeDataString(kv[0])] = Uri.UnescapeDataString(kv[1]);
             }
             suppress = true;
-            foreach (ConfigEntryBase e in all2)
+            foreach (ConfigEntryBase e in synced)
             {
                 string v;
                 if (!map.TryGetValue(e.Definition.Section + "/" + e.Definition.Key, out v)) continue;
