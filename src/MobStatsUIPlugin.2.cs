@@ -288,7 +288,7 @@ namespace MobStatsUI
         private static void ResetAll()
         {
             suppress = true;
-            foreach (var device in all) device.BoxedValue = device.DefaultValue;
+            foreach (var e in all) e.BoxedValue = e.DefaultValue;
             suppress = false;
             cfgDirty = true; cfgDirtyAt = Time.unscaledTime;
         }
@@ -755,10 +755,10 @@ namespace MobStatsUI
         private void LogDebug()
         {
             var dirs = FindObjectsOfType<CombatDirector>();
-            var team = TeamComponent.GetTeamMembers(TeamIndex.Monster).Count;
+            var mon = TeamComponent.GetTeamMembers(TeamIndex.Monster).Count;
             var td = TeamCatalog.GetTeamDef(TeamIndex.Monster);
             Logger.LogInfo(string.Format("[MobStatsUI] directors={0} monstersAlive={1} cap={2}",
-                dirs.Length, team, td != null ? td.softCharacterLimit : -1));
+                dirs.Length, mon, td != null ? td.softCharacterLimit : -1));
             foreach (var d in dirs)
                 Logger.LogInfo(string.Format("  {0}: credit={1:0} mult={2} series={3}-{4} skip={5} elite={6} dist={7}",
                     d.name, d.monsterCredit, d.creditMultiplier,
