@@ -81,7 +81,7 @@ namespace MobStatsUI
         private static ConfigEntry<float> rageHp, rageDmg;
         private static ConfigEntry<float> rageSMin, rageSMax, rageMMin, rageMMax, rageAMin, rageAMax;
         private static ConfigEntry<float> rageGold, rageXp, rageDropChance, rageDropCount, rageW1, rageW2, rageW3;
-        private static ConfigEntry<float> shFirst, shEvery, shMax;
+        private static ConfigEntry<float> stageFirst, stageEvery, stageMax;
 
         private class StageRule { public ConfigEntry<float> mult, first, every, max; }
         private static StageRule stHp, stDmg, stMs, stAtk, stCredit;
@@ -188,9 +188,9 @@ namespace MobStatsUI
             rageW3 = Num("Rage mob", "Drop weight: red", 15f, "Relative chance of red items", 0f, 100000f, false);
 
             // Stage-based upgrade
-            shFirst = Num("Stages", "First upgrade at stage", 5f, "The first upgrade happens when this stage starts. Stages before it are not changed", 1f, 1000f);
-            shEvery = Num("Stages", "Upgrade every (stages)", 5f, "After the first upgrade, mobs are upgraded again every this many stages", 1f, 1000f);
-            shMax = Num("Stages", "Max upgrades (0 for unlimited)", 0f, "Stop upgrading after this many upgrades", 0f, 1000f);
+            stageFirst = Num("Stages", "First upgrade at stage", 5f, "The first upgrade happens when this stage starts. Stages before it are not changed", 1f, 1000f);
+            stageEvery = Num("Stages", "Upgrade every (stages)", 5f, "After the first upgrade, mobs are upgraded again every this many stages", 1f, 1000f);
+            stageMax = Num("Stages", "Max upgrades (0 for unlimited)", 0f, "Stop upgrading after this many upgrades", 0f, 1000f);
             stHp = MakeRule("Stages", "Health", 1.5f, "Health");
             stDmg = MakeRule("Stages", "Damage", 1f, "Damage");
             stMs = MakeRule("Stages", "Move speed", 1f, "Move speed");
@@ -239,7 +239,7 @@ namespace MobStatsUI
             return new StageRule
             {
                 mult = Num(sec, n + ": x per upgrade", mult, what + " is multiplied by this at every upgrade (1.5 means +50% each time, and it stacks, 1 means no change)", 0f, 100000f, apply),
-                first = shFirst, every = shEvery, max = shMax,
+                first = stageFirst, every = stageEvery, max = stageMax,
             };
         }
 

@@ -70,7 +70,7 @@ namespace MobStatsUI
         static ConfigEntry<float> rageInterval, rageChance, rageMax, rageLifetime;
         static ConfigEntry<float> rageHp, rageDmg, rageSMin, rageSMax, rageMMin, rageMMax, rageAMin, rageAMax;
         static ConfigEntry<float> rageGold, rageXp, rageDropChance, rageDropCount, rageW1, rageW2, rageW3;
-        static ConfigEntry<float> shFirst, shEvery, shMax;
+        static ConfigEntry<float> stageFirst, stageEvery, stageMax;
         class StageRule { public ConfigEntry<float> mult, first, every, max; }
         static StageRule stHp, stDmg, stMs, stAtk, stCredit;
         class Rage { public float size, ms, atk, hp, dmg, born; }
@@ -247,9 +247,9 @@ namespace MobStatsUI
             rageW2 = Num("Rage mob", "Drop weight: green", 45f, "Relative chance of green items", 0, 100000, false);
             rageW3 = Num("Rage mob", "Drop weight: red", 15f, "Relative chance of red items", 0, 100000, false);
 
-            shFirst = Num("Stages", "First upgrade at stage", 5f, "The first upgrade happens when this stage starts. Stages before it are not changed", 1f, 1000f, true);
-            shEvery = Num("Stages", "Upgrade every (stages)", 5f, "After the first upgrade, mobs are upgraded again every this many stages", 1f, 1000f, true);
-            shMax = Num("Stages", "Max upgrades (0 for unlimited)", 0f, "Stop upgrading after this many upgrades", 0f, 1000, true);
+            stageFirst = Num("Stages", "First upgrade at stage", 5f, "The first upgrade happens when this stage starts. Stages before it are not changed", 1f, 1000f, true);
+            stageEvery = Num("Stages", "Upgrade every (stages)", 5f, "After the first upgrade, mobs are upgraded again every this many stages", 1f, 1000f, true);
+            stageMax = Num("Stages", "Max upgrades (0 for unlimited)", 0f, "Stop upgrading after this many upgrades", 0f, 1000, true);
             stHp = MakeRule("Stages", "Health", 1.5f, "Health", true);
             stDmg = MakeRule("Stages", "Damage", 1f, "Damage", true);
             stMs = MakeRule("Stages", "Move speed", 1f, "Move speed", true);
@@ -406,7 +406,7 @@ namespace MobStatsUI
             return new StageRule
             {
                 mult = Num(sec, n + ": x per upgrade", mult, what + " is multiplied by this at every upgrade (1.5 means +50% each time, and it stacks, 1 means no change)", 0f, 100000, apply),
-                first = shFirst, every = shEvery, max = shMax,
+                first = stageFirst, every = stageEvery, max = stageMax,
             };
         }
 
