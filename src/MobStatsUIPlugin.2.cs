@@ -534,14 +534,13 @@ namespace MobStatsUI
         private static void ApplyDirectors()
         {
             try { ApplyBossWeight(); } catch (Exception e) { LogWarn("Boss weight failed: " + e.Message); }
-            bool on = modEnabled;
             // Lower limits keep the divisors above zero. Example: spawn speed 0 becomes 0.01, so
             // the intervals grow a hundredfold instead of dividing by zero.
-            float cm = on ? creditMult.Value * StageCredit() : 1f;
-            float sp = on ? Mathf.Max(spawnSpeed.Value, 0.01f) : 1f;
-            float dist = on ? Mathf.Max(distMult.Value, 0.05f) : 1f;
-            float ps = on ? perSeries.Value : 1f;
-            float el = on ? Mathf.Max(eliteMult.Value, 0.01f) : 1f;
+            float cm = modEnabled ? creditMult.Value * StageCredit() : 1f;
+            float sp = modEnabled ? Mathf.Max(spawnSpeed.Value, 0.01f) : 1f;
+            float dist = modEnabled ? Mathf.Max(distMult.Value, 0.05f) : 1f;
+            float ps = modEnabled ? perSeries.Value : 1f;
+            float el = modEnabled ? Mathf.Max(eliteMult.Value, 0.01f) : 1f;
             foreach (var d in FindObjectsOfType<CombatDirector>())
             {
                 if (!d) continue;

@@ -1137,14 +1137,13 @@ namespace MobStatsUI
         {
             try { ApplyBossWeight(); }
             catch (Exception e) { LogWarn("Boss weight failed: " + e.Message); }
-            bool on = modEnabled;
-            float cm = on ? creditMult.Value * StageCredit() : 1f;
+            float cm = modEnabled ? creditMult.Value * StageCredit() : 1f;
             // The credit stage rule is read here each check, which is why its own setting needs no
             // immediate reapply.
-            float sp = on ? Mathf.Max(spawnSpeed.Value, 0.01f) : 1f;
-            float dist = on ? Mathf.Max(distMult.Value, 0.05f) : 1f;
-            float ps = on ? perSeries.Value : 1f;
-            float el = on ? Mathf.Max(eliteMult.Value, 0.01f) : 1f;
+            float sp = modEnabled ? Mathf.Max(spawnSpeed.Value, 0.01f) : 1f;
+            float dist = modEnabled ? Mathf.Max(distMult.Value, 0.05f) : 1f;
+            float ps = modEnabled ? perSeries.Value : 1f;
+            float el = modEnabled ? Mathf.Max(eliteMult.Value, 0.01f) : 1f;
             CombatDirector[] dirs = Directors();
             for (int i = 0; i < dirs.Length; i++)
             {
