@@ -325,10 +325,7 @@ namespace MobStatsUI
         /// </summary>
         void BuildDamageCfg()
         {
-            string[] names;
-            try { names = new[] { "Default", "Crit", "Bleed", "Item" }; }
-            catch (Exception e) { LogWarn("Damage types not read: " + e); return; }
-            foreach (string nm in names)
+            foreach (string nm in new[] { "Default", "Crit", "Bleed", "Item" })
             {
                 DmgTypeCfg c = new DmgTypeCfg { name = nm };
                 try
