@@ -635,8 +635,8 @@ namespace MobStatsUI
                 int dci = 0;
                 try { dci = Convert.ToInt32(GetMember(msg, "damageColorIndex")); } catch { }
                 if (crit && dmgCfg.ContainsKey(-1)) dci = -1;
-                // Colour index 8 is shown with the settings stored under index 2.
-                if (dci == 8) dci = 2;
+                // Colour index 8 is shown with the Bleed settings.
+                if (dci == 8) dci = (int)DamageColorIndex.Bleed;
                 DmgTypeCfg cfg;
                 // Lookup order is the exact index, then index 0, then any entry. cfg stays null
                 // only when dmgCfg is empty.
@@ -694,9 +694,9 @@ namespace MobStatsUI
                 Shader s = Shader.Find("TextMeshPro/Distance Field Overlay");
                 if (s != null) mat.shader = s;
                 mat.renderQueue = 5000;
-                // 8 is CompareFunction.Always, so the depth test always passes and the number
-                // draws over scene geometry. Render queue 5000 draws it after normal geometry.
-                mat.SetInt("unity_GUIZTestMode", 8);
+                // CompareFunction.Always: the depth test always passes and the number draws
+                // over scene geometry. Render queue 5000 draws it after normal geometry.
+                mat.SetInt("unity_GUIZTestMode", (int)UnityEngine.Rendering.CompareFunction.Always);
             }
             MeshRenderer mr = go.GetComponent<MeshRenderer>();
             if (mr) mr.sortingOrder = order;

@@ -428,3 +428,8 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
 }
+
+namespace UnityEngine.Rendering
+{
+    public enum CompareFunction { Always = 8 }
+}
