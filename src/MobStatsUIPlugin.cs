@@ -138,7 +138,7 @@ namespace MobStatsUI
         static readonly HashSet<CharacterBody> eliteDone = new HashSet<CharacterBody>();
         static readonly HashSet<CharacterBody> bodyDone = new HashSet<CharacterBody>();
         static bool hostState;
-        static UnityEngine.Networking.NetworkClient registeredClient;
+        static NetworkClient registeredClient;
         static bool serverHandlers;
         static bool helloPending, syncedActive;
         static bool cfgDirty;
@@ -445,7 +445,7 @@ namespace MobStatsUI
         // keeps the real numbers.
         // ---------------------------------------------------------------
         static readonly string[] Units = { "", "K", "M", "B", "T", "Qa", "Qi", "Sx", "Sp", "Oc", "No", "Dc" };
-        static System.Type bossBarType, healthBarType;
+        static Type bossBarType, healthBarType;
         static float hudScan, hudGate, hudRetry;
         static bool hudLogged, hudInit, hugeHealth;
         static FieldInfo bossGroupField, bossLabelField, barCurField, barFullField, barSourceField;
@@ -618,13 +618,13 @@ namespace MobStatsUI
                 if (msg == null || bigDmg == null || !bigDmg.Value) return;
                 float dmg = Convert.ToSingle(GetMember(msg, "damage"));
                 if (dmg < bigDmgMin.Value) return;
-                System.Collections.ObjectModel.ReadOnlyCollection<RoR2.LocalUser> lus = RoR2.LocalUserManager.readOnlyLocalUsersList;
+                System.Collections.ObjectModel.ReadOnlyCollection<LocalUser> lus = LocalUserManager.readOnlyLocalUsersList;
                 GameObject a = GetMember(msg, "attacker") as GameObject;
                 if (!a) return;
                 bool mine = false;
                 for (int i = 0; i < lus.Count; i++)
                 {
-                    RoR2.LocalUser u = lus[i];
+                    LocalUser u = lus[i];
                     if (u != null && u.cachedBody && u.cachedBody.gameObject == a) { mine = true; break; }
                 }
                 if (!mine) return;
