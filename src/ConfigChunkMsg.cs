@@ -1,6 +1,3 @@
-using BepInEx;
-using BepInEx.Configuration;
-using RoR2;
 using UnityEngine.Networking;
 
 namespace MobStatsUI

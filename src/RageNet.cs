@@ -1,6 +1,4 @@
-using RoR2;
 using UnityEngine.Networking;
-using BepInEx.Configuration;
 
 namespace MobStatsUI
 {
